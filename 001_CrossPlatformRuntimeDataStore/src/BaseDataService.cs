@@ -203,11 +203,12 @@ namespace CrossPlatformRuntime.DataStore
                 if (existing)
                 {
                     // must update all columns because it could be coming from replication sync
-                    await transaction.UpdateAsync(tableData, entity, new Filter(GeneratedObjectColumns.ID, Operator.Equal, id), true);
+                    await transaction.UpdateAsync<TObject>(tableData, entity.Columns.Where(c => !c.PseudoEquals(GeneratedObjectColumns.ID)).Select(c => new UpdateFieldValue(c, c.GetValue(entity))).ToArray(), new[] { new Filter(GeneratedObjectColumns.ID, Operator.Equal, new object[] { id }) });
                 }
                 else
                 {
-                    id = await transaction.InsertAsync<TObject>(tableData, entity);
+                    await transaction.InsertReplaceAsync(tableData, new[] { entity });
+                    id = entity.ID;
                 }
 
                 // The hook runs inside the transaction, before the caller commits.

@@ -5,7 +5,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Net;
 using Android.OS;
-using Android.Runtime;
 using Android.Support.V4.App;
 using Android.Support.V4.Widget;
 using Android.Views;
@@ -16,6 +15,7 @@ using Cirrious.MvvmCross.ViewModels;
 using PasswordHopper.ClientShared.ViewModels;
 using PasswordHopper.Core;
 using System.Globalization;
+using AppContext = PasswordHopper.ClientShared.ViewModels.AppContext;
 
 namespace MySites.Droid
 {

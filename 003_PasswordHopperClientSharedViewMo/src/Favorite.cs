@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using CrossPlatformRuntime.ViewModels;
 using CrossPlatformRuntime.ViewModels.Databinding;
-using CrossPlatformRuntime.ViewModels.Validation;
 using PasswordHopper.Core;
 using System;
 
