@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using CrossPlatformRuntime;
 using MySites.Droid;
 using PasswordHopper.ClientShared;
 using PasswordHopper.ClientShared.ViewModels;
@@ -143,6 +145,21 @@ namespace MySites.Tests
             app.Ui(() => settings.CreateGroup());
             app.WaitFor(() => app.Output.ToString().Contains("toast: " + ErrorStrings.Get(ErrorCode.ServerUnreachable)));
             Assert.False(settings.HasCircleId);
+        }
+
+        [Fact]
+        public void Timer_KeepsIntervalsGoingUnreferenced_AndADisposedTimeoutNeverFires()
+        {
+            var heap = new TimeoutHeap();
+            var ticks = 0;
+            var fired = false;
+            new Action(() => heap.SetInterval(TimeSpan.FromMilliseconds(20), () => Interlocked.Increment(ref ticks)))();
+            heap.SetTimeout(TimeSpan.FromMilliseconds(30), () => fired = true).Dispose();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            TestApp.Until(() => ticks >= 5);
+            Assert.False(fired);
         }
 
         [Fact]

@@ -228,24 +228,23 @@ namespace PasswordHopper.ClientShared
         /// </summary>
         private async Task<T> Post<T>(string path, object body, ErrorCode notFound)
         {
-            HttpResponseMessage response;
             try
             {
-                response = await server.PostAsJsonAsync(path, body);
+                var response = await server.PostAsJsonAsync(path, body);
+                if (response.StatusCode == HttpStatusCode.NotFound)
+                {
+                    throw new PasswordServiceException(notFound);
+                }
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new PasswordServiceException(ErrorCode.ServerError);
+                }
+                return await response.Content.ReadFromJsonAsync<T>();
             }
             catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 throw new PasswordServiceException(ErrorCode.ServerUnreachable);
             }
-            if (response.StatusCode == HttpStatusCode.NotFound)
-            {
-                throw new PasswordServiceException(notFound);
-            }
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new PasswordServiceException(ErrorCode.ServerError);
-            }
-            return await response.Content.ReadFromJsonAsync<T>();
         }
 
         private class CircleReply
