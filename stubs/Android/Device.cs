@@ -80,23 +80,24 @@ namespace AndroidDevice
         public bool Execute(string line)
         {
             var words = line.Trim().Split(new[] { ' ' }, 3);
-            switch (words[0])
-            {
-                case "":
-                    return true;
-                case "quit":
-                    return false;
-                case "wait":
-                    Thread.Sleep(int.Parse(words[1]));
-                    return true;
-            }
             try
             {
+                switch (words[0])
+                {
+                    case "":
+                        return true;
+                    case "quit":
+                        return false;
+                    case "wait":
+                        Thread.Sleep(int.Parse(words[1]));
+                        return true;
+                }
                 MainThread.Invoke(() => Command(words));
             }
             catch (Exception e)
             {
-                Print((e is InvalidOperationException ? "error: " : "crash: ") + e.Message);
+                var typo = e is InvalidOperationException || e is FormatException || e is IndexOutOfRangeException;
+                Print((typo ? "error: " : "crash: ") + e.Message);
             }
             MainThread.Invoke(() => { });
             return Top != null;
