@@ -113,20 +113,15 @@ namespace MySites.Tests
         /// </summary>
         public void WaitFor(Func<bool> condition)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!Ui(condition))
-            {
-                if (DateTime.UtcNow > deadline) throw new TimeoutException("Still waiting. The device printed:\n" + Output);
-                Thread.Sleep(50);
-            }
+            Until(() => Ui(condition), () => "Still waiting. The device printed:\n" + Output);
         }
 
-        public static void Until(Func<bool> condition)
+        public static void Until(Func<bool> condition, Func<string> whatHappened = null)
         {
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (!condition())
             {
-                if (DateTime.UtcNow > deadline) throw new TimeoutException();
+                if (DateTime.UtcNow > deadline) throw new TimeoutException(whatHappened == null ? null : whatHappened());
                 Thread.Sleep(50);
             }
         }
