@@ -114,7 +114,35 @@ namespace MySites.Tests
             Assert.DoesNotContain("amazon.com", Favorites());
             app.Run("back");
             Assert.False(DrawerOpen);
-            Assert.IsType<Main>(app.Device.Top);
+            var old = Assert.IsType<Main>(app.Device.Top);
+
+            // A selection on the relaunched app leaves the closed one's screen as it was.
+            app.Run("home", "type filterEdit o", "back", "back");
+            app.Start().Run("home");
+            app.WaitFor(() => Favorites().Length == 7);
+            app.Run("tap domainText");
+            app.WaitFor(() => app.Text(Resource.Id.domainEdit) == "facebook.com");
+            Assert.Equal("o", app.Ui(() => old.ViewModel.Favorites.FilterText));
+            Assert.Equal("google.com", app.Ui(() => old.ViewModel.Passwords.Domain));
+        }
+
+        private class MainWithoutMenu : Main
+        {
+            public void Create()
+            {
+                OnCreate(null);
+            }
+        }
+
+        [Fact]
+        public void Main_FollowsAPasswordChange_BeforeItsMenuIsMade()
+        {
+            app.Ui(() =>
+            {
+                var main = new MainWithoutMenu();
+                main.Create();
+                main.ViewModel.Passwords.ToggleShowHide();
+            });
         }
 
         [Fact]
@@ -158,7 +186,14 @@ namespace MySites.Tests
         {
             var other = new PasswordHopper.ClientShared.PasswordService(TestApp.NewFolder(), TestApp.ServerUrl);
             other.CreateClientIdAsync().Wait();
-            app.Run("menu action_settings", "tap joinGroupButton", "type codeEdit nothing", "tap joinButton");
+            app.Run("menu action_settings", "tap joinGroupButton");
+            var left = app.Ui(() => new WeakReference(app.Device.Top));
+            app.Run("back");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(left.IsAlive, "The settings keep a join screen that was left.");
+
+            app.Run("tap joinGroupButton", "type codeEdit nothing", "tap joinButton");
             app.WaitFor(() => app.Output.ToString().Contains("toast: That code joins no group"));
             Assert.IsType<JoinGroupActivity>(app.Device.Top);
 

@@ -164,6 +164,13 @@ namespace MySites.Tests
             connection.Open();
             Assert.Equal(0, connection.GetCommand("SELECT COUNT(*) FROM sqlite_master WHERE name = 'Itemv1'").ExecuteScalar<int>());
             connection.Dispose();
+
+            // The dropped table is built again when the old version is used once more.
+            using (var old = new BaseSQLiteDataService<OldItem>(path, "Item"))
+            {
+                await old.SaveAsync(new[] { new OldItem { TitleValue = "again" } }, SaveIdentificationMethod.ID);
+                Assert.Equal(1, (await old.ReadAsync(null, null, null, 1, 10)).TotalCount);
+            }
         }
 
         [Fact]
@@ -174,6 +181,21 @@ namespace MySites.Tests
             store.Dispose();
 
             await Assert.ThrowsAsync<ObjectDisposedException>(() => store.ReadAsync(null, null, null, 1, 10));
+        }
+
+        [Fact]
+        public void AFileThatIsNoDatabase_FailsEachCall_AndStillCloses()
+        {
+            File.WriteAllText(path, new string('x', 200));
+            var calls = Task.Run(async () =>
+            {
+                using (var store = new BaseSQLiteDataService<Item>(path, "Item"))
+                {
+                    await Assert.ThrowsAsync<SQLiteException>(() => store.ReadAsync(null, null, null, 1, 10));
+                    await Assert.ThrowsAsync<SQLiteException>(() => store.SaveAsync(new[] { New("a", 1) }, SaveIdentificationMethod.ID));
+                }
+            });
+            Assert.True(calls.Wait(TimeSpan.FromSeconds(10)), "A call waits for a transaction that failed to start.");
         }
     }
 }

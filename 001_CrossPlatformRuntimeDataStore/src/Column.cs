@@ -66,9 +66,9 @@ namespace CrossPlatformRuntime.DataStore
             PseudoEqualityConstant = pseudoEqualityConstant;
 
             _sqlName = Name;
-            // MinValue is the most important priority, so a column is most important until told
+            // MaxValue is the least important priority, so a column is least important until told
             // otherwise.
-            LogicalKeyPriority = Int32.MinValue;
+            LogicalKeyPriority = Int32.MaxValue;
             HasSqlIndex = false;
         }
 

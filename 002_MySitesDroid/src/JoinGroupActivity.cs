@@ -35,6 +35,15 @@ namespace MySites.Droid
         }
 
         /// <summary>
+        /// Leaving with back also detaches, so the shared settings do not keep this screen.
+        /// </summary>
+        protected override void OnDestroy()
+        {
+            settingsService.PropertyChanged -= OnSettingChanged;
+            base.OnDestroy();
+        }
+
+        /// <summary>
         /// Handles one setting only. When HasCircleId becomes true, the screen detaches first and
         /// then closes, so a later change cannot call Finish on a finished activity.
         /// </summary>

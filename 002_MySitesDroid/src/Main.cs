@@ -35,6 +35,7 @@ namespace MySites.Droid
         private IMenuItem copyUserNameMenuItem;
         private IMenuItem copyMenuItem;
         private IMenuItem toggleShowPasswordMenuItem;
+        private Action<PasswordInfo> passwordSelectedHandler;
 
         public new MainViewModel ViewModel
         {
@@ -53,14 +54,12 @@ namespace MySites.Droid
             ActionBar.SetTitle(Resource.String.favoritesMenuOpenText);
 
             var drawer = FindViewById<DrawerLayout>(Resource.Id.drawer_layout);
-            // The open and close string ids are passed in close-then-open order, so the
-            // constructor's openResource receives the close text.
             drawerToggle = new FavoritesMenuDrawerToggle(
                 this,
                 drawer,
                 Resource.Drawable.ic_drawer,
-                Resource.String.favoritesMenuCloseText,
-                Resource.String.favoritesMenuOpenText);
+                Resource.String.favoritesMenuOpenText,
+                Resource.String.favoritesMenuCloseText);
             // Syncs the indicator with the drawer's current state before the toggle starts
             // listening for changes.
             drawerToggle.SyncState();
@@ -158,7 +157,7 @@ namespace MySites.Droid
 
             // PasswordSelected may be raised off the UI thread, so the drawer and filter are
             // touched only through RunOnUiThread.
-            AppContext.PasswordSelected += info =>
+            passwordSelectedHandler = info =>
             {
                 RunOnUiThread(() =>
                 {
@@ -168,6 +167,7 @@ namespace MySites.Droid
                     ClearFilter(null, null);
                 });
             };
+            AppContext.PasswordSelected += passwordSelectedHandler;
 
             addDefaultSitesText = FindViewById<TextView>(Resource.Id.addDefaultSitesText);
             clearFilterText = FindViewById<TextView>(Resource.Id.clearFilterText);
@@ -180,6 +180,16 @@ namespace MySites.Droid
             OnFavoritesCollectionPropertyChanged(null, null);
 
             ViewModel.Passwords.PropertyChanged += OnPasswordsPropertyChanged;
+        }
+
+        /// <summary>
+        /// The app-wide event outlives this activity, so its handlers are removed here.
+        /// </summary>
+        protected override void OnDestroy()
+        {
+            AppContext.PasswordSelected -= passwordSelectedHandler;
+            ViewModel.Passwords.Detach();
+            base.OnDestroy();
         }
 
         /// <summary>
@@ -205,7 +215,7 @@ namespace MySites.Droid
         }
 
         /// <summary>
-        /// Can run before OnCreateOptionsMenu has cached the items, and then copyMenuItem is null.
+        /// Can run before OnCreateOptionsMenu has cached the items, and then they are all null.
         /// </summary>
         private void OnPasswordsPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -230,15 +240,13 @@ namespace MySites.Droid
                 }
             }
 
-            // This step is outside the null check and expects toggleShowPasswordMenuItem to be
-            // set.
             if (passwords.IsShowingPassword)
             {
-                toggleShowPasswordMenuItem.SetTitle("Mask passwords");
+                toggleShowPasswordMenuItem?.SetTitle("Mask passwords");
             }
             else
             {
-                toggleShowPasswordMenuItem.SetTitle("Unmask passwords");
+                toggleShowPasswordMenuItem?.SetTitle("Unmask passwords");
             }
         }
 

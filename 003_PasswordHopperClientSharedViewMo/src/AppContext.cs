@@ -37,10 +37,9 @@ namespace PasswordHopper.ClientShared.ViewModels
 
         public static void RaisePasswordSelected(PasswordInfo info)
         {
-            // The snapshot copy protects against a race, but the next line raises the event field
-            // itself, so a handler removed between these lines can still be called.
+            // The snapshot copy protects against a handler removed between these lines.
             var handler = PasswordSelected;
-            if (handler != null) PasswordSelected(info);
+            if (handler != null) handler(info);
         }
 
         /// <summary>

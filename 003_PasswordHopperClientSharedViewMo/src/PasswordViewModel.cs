@@ -113,6 +113,14 @@ namespace PasswordHopper.ClientShared.ViewModels
             IsShowingPassword = !IsShowingPassword;
         }
 
+        /// <summary>
+        /// Stops following the favorites' selection, for a screen that is going away.
+        /// </summary>
+        public void Detach()
+        {
+            AppContext.PasswordSelected -= Fill;
+        }
+
         private void Fill(PasswordInfo info)
         {
             Domain = info.Domain;

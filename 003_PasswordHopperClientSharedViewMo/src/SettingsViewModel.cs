@@ -53,7 +53,7 @@ namespace PasswordHopper.ClientShared.ViewModels
             get { return new RelayCommand(Sync); }
         }
 
-        [BoundMember(BindingMode = BindingMode.OneWayToSource)]
+        [BoundMember(BindingMode = BindingMode.OneWay)]
         public bool SyncPending
         {
             get { return passwordService.SyncPending; }
@@ -73,7 +73,7 @@ namespace PasswordHopper.ClientShared.ViewModels
             set { settings.CircleId = value; }
         }
 
-        [BoundMember(BindingMode = BindingMode.OneWayToSource)]
+        [BoundMember(BindingMode = BindingMode.OneWay)]
         public bool HasCircleId
         {
             // Derived from CircleId and raises no notification itself; it is refreshed only when

@@ -243,6 +243,18 @@ namespace Android.App
         {
         }
 
+        /// <summary>
+        /// What Android does once a finished activity has left the stack.
+        /// </summary>
+        internal void Destroy()
+        {
+            OnDestroy();
+        }
+
+        protected virtual void OnDestroy()
+        {
+        }
+
         public virtual bool OnCreateOptionsMenu(IMenu menu)
         {
             return false;

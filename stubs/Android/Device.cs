@@ -131,7 +131,7 @@ namespace AndroidDevice
         {
             lock (stack)
             {
-                stack.Remove(activity);
+                if (stack.Remove(activity)) MainThread.Post(activity.Destroy);
                 if (stack.Count == 0) Print("app closed");
             }
         }

@@ -69,19 +69,28 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
                     throw new ObjectDisposedException("SQLiteDataLayer");
                 }
 
-                // A missing table is created in its own committed transaction. Its release
-                // callback does nothing, because the slot stays held for the caller's transaction.
-                if (!SQLiteDataLayerTransaction.HasTable(SQLiteDataLayerTransaction.GetTableKey(this.connection, tableName, TableNameFormatter)))
+                try
                 {
-                    using (var transaction = new SQLiteDataLayerTransaction(this.connection, this.connection.BeginTransaction(), TableNameFormatter, () => { }))
+                    // A missing table is created in its own committed transaction. Its release
+                    // callback does nothing, because the slot stays held for the caller's transaction.
+                    if (!SQLiteDataLayerTransaction.HasTable(SQLiteDataLayerTransaction.GetTableKey(this.connection, tableName, TableNameFormatter)))
                     {
-                        transaction.CreateTable<TObject>(tableName);
-                        await transaction.CommitAsync();
+                        using (var transaction = new SQLiteDataLayerTransaction(this.connection, this.connection.BeginTransaction(), TableNameFormatter, () => { }))
+                        {
+                            transaction.CreateTable<TObject>(tableName);
+                            await transaction.CommitAsync();
+                        }
                     }
-                }
 
-                var innerTransaction = this.connection.BeginTransaction();
-                return (IDataLayerTransaction)new SQLiteDataLayerTransaction(this.connection, innerTransaction, TableNameFormatter, () => syncRoot.Release());
+                    var innerTransaction = this.connection.BeginTransaction();
+                    return (IDataLayerTransaction)new SQLiteDataLayerTransaction(this.connection, innerTransaction, TableNameFormatter, () => syncRoot.Release());
+                }
+                catch
+                {
+                    // As above, a failure gives the slot back before it is thrown.
+                    syncRoot.Release();
+                    throw;
+                }
             });
         }
 

@@ -34,13 +34,14 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
         {
             return Task.Run(() =>
             {
-                try
+                string sql = "DROP TABLE IF EXISTS " + this.tableNameFormatter(tableInfo);
+                var command = this.connection.GetCommand(sql);
+                command.ExecuteNonQuery();
+                // Forgotten, so that CreateTable builds the table again when it is next used.
+                lock (createdTables)
                 {
-                    string sql = "DROP TABLE IF EXISTS " + this.tableNameFormatter(tableInfo);
-                    var command = this.connection.GetCommand(sql);
-                    command.ExecuteNonQuery();
+                    createdTables.Remove(GetTableKey(this.connection, tableInfo, this.tableNameFormatter));
                 }
-                catch { }
             });
         }
 
@@ -551,7 +552,7 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
                 }
                 conditional[i] = string.Format("({0})", filterToString);
             }
-            return string.Join(" AND ", conditional);
+            return string.Join(" AND ", conditional.Where(c => c != null));
         }
 
         private static string ComparisonFilterToString(Filter filter, SQLiteCommand command)

@@ -7,7 +7,6 @@ namespace CrossPlatformRuntime.ViewModels.Databinding
         Default,
         OneWay,
         OneTime,
-        OneWayToSource,
         ReadOnly
     }
 
