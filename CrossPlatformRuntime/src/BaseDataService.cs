@@ -50,14 +50,14 @@ namespace CrossPlatformRuntime.DataStore
             // copy everything to the current active table
             using (var transaction = await GetTransaction())
             {
-                var whileFlag = true;
-                while (whileFlag)
+                var morePages = true;
+                while (morePages)
                 {
                     var entities = new List<TObject>();
-                    var tuple = await transaction
+                    var page = await transaction
                         .ReadDynamicPageAsync(oldTableName, pageNumber, readPageSize);
-                    var results = tuple.Item1;
-                    var typeConverter = tuple.Item2;
+                    var results = page.Item1;
+                    var typeConverter = page.Item2;
                     foreach (var value in results)
                     {
                         entities.Add(converter(value, typeConverter));
@@ -70,8 +70,8 @@ namespace CrossPlatformRuntime.DataStore
                     // A page shorter than the page size ends the loop. When the old table holds an
                     // exact multiple of 5000 rows, one more empty page is read and an empty array
                     // is saved.
-                    if (tuple.Item1.Count() < entitiesPerPage)
-                        whileFlag = false;
+                    if (page.Item1.Count() < entitiesPerPage)
+                        morePages = false;
 
                     pageNumber++;
                 }

@@ -296,14 +296,14 @@ namespace MySites.Droid
         /// description.
         /// </summary>
         public FavoritesMenuDrawerToggle(
-            Activity sender, 
+            Activity activity, 
             DrawerLayout drawer, 
             int imageResource, 
             int openResource, 
             int closeResource)
-            : base(sender, drawer, imageResource, openResource, closeResource)
+            : base(activity, drawer, imageResource, openResource, closeResource)
         {
-            actionBar = sender.ActionBar;
+            actionBar = activity.ActionBar;
         }
 
         /// <summary>

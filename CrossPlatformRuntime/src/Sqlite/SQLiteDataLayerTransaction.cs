@@ -91,8 +91,6 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
         {
             return Task.Run(() =>
             {
-                TDataObject[] result = new TDataObject[] { };
-
                 // The command exists before its SQL text because GetFilterSql binds filter
                 // parameters to it.
                 var command = this.connection.GetCommand("");
@@ -130,16 +128,15 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
                         {
                             // Rows with a value that fails a cast come back as null and are
                             // skipped, so a page can hold fewer than pageSize objects.
-                            var role = this.ParseObject<TDataObject>(reader, fields);
-                            if (role != null)
+                            var dataObject = this.ParseObject<TDataObject>(reader, fields);
+                            if (dataObject != null)
                             {
-                                resultObj.Add(role);
+                                resultObj.Add(dataObject);
                             }
                         }
                     }
                 }
-                result = resultObj.ToArray();
-                return result;
+                return resultObj.ToArray();
             });
         }
 
@@ -239,24 +236,24 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
         {
             return Task.Run(() =>
             {
-                foreach (var satement in entities)
+                foreach (var entity in entities)
                 {
                     var command = this.connection.GetCommand("");
                     var columnNames = new List<string>();
                     var paramValues = new List<string>();
-                    foreach (var column in satement.Columns)
+                    foreach (var column in entity.Columns)
                     {
                         columnNames.Add(column.SqlName);
                         // An ID of zero or less is bound as NULL, so the INTEGER PRIMARY KEY
                         // column takes a fresh rowid. A positive ID replaces the row with that
                         // rowid, or inserts one under it.
-                        if (column.PseudoEquals(GeneratedObjectColumns.ID) && satement.ID <= 0)
+                        if (column.PseudoEquals(GeneratedObjectColumns.ID) && entity.ID <= 0)
                         {
                             paramValues.Add(command.AddParameter(null));
                         }
                         else
                         {
-                            paramValues.Add(command.AddParameter(column.GetValue(satement)));
+                            paramValues.Add(command.AddParameter(column.GetValue(entity)));
                         }
                     }
 
@@ -267,7 +264,7 @@ namespace CrossPlatformRuntime.DataStore.Sqlite
                     // last_insert_rowid belongs to the connection and reflects the statement just
                     // run, so it must be read before any other insert on this connection.
                     // Convert.ToInt32 throws OverflowException for a rowid above int.MaxValue.
-                    satement.ID = this.GetLastInsertRowId();
+                    entity.ID = this.GetLastInsertRowId();
                 }
             });
         }
